@@ -61,7 +61,9 @@ namespace DotNet.ObjectPooling
 		WeakReferences = 0x00000002,
 		NormalPooling = 0x00000001,
 		WeakPooling = 0x00000003,
-		Runtime = 0x00000004
+		Runtime = 0x00000004,
+		Recyclable = 0x00000008,
+		PerClass = 0x00000010
 	}
 
 	[AttributeUsage(AttributeTargets.Class, AllowMultiple=false)]
@@ -82,6 +84,17 @@ namespace DotNet.ObjectPooling
 		private const int DefaultCreationTimeout = 60000;
 		public const int MaxCreationTimeout = Int32.MinValue;
 		public const int InfiniteCreationTimeout = -1;
+
+		public PoolableAttribute(PoolingType pooling, bool constructable, int minPoolSize, int preferedPoolSize, int maxPoolSize)
+		{
+			m_poolingType = pooling;
+			m_constructable = constructable;
+			m_minPoolSize = minPoolSize;
+			m_preferedPoolSize = preferedPoolSize;
+			m_maxPoolSize = maxPoolSize;
+			m_creationTimeout = DefaultCreationTimeout;
+			CheckState();
+		}
 
 		public PoolingType Pooling
 		{

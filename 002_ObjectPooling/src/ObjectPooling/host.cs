@@ -6,11 +6,8 @@ using System.Runtime.CompilerServices;
 using System.Security;
 
 class Module {
-    [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    public extern static UInt32 _mainCRTStartup();
 
-	static public int main() {
+	static public int Main() {
 		// Create a new object pool
 		DotNet.ObjectPooling.ObjectPool pool = new DotNet.ObjectPooling.ObjectPool(typeof(SampleObject));
 
