@@ -23,6 +23,10 @@ public class SingleSlot : Counted
 {
 }
 
+public class Plain : BasePoolableObject
+{
+}
+
 public class ObjectPoolTests
 {
 	public ObjectPoolTests()
@@ -96,6 +100,15 @@ public class ObjectPoolTests
 		Assert.Equal(18, Counted.Created.Count);
 		Assert.All(Counted.Created, created => Assert.Equal((1, 1), (created.m_deactivated, created.m_destroyed)));
 		Assert.Throws<InvalidOperationException>(() => pool.Draw());
+	}
+
+	[Fact]
+	public void TypeWithoutPoolableIsCreatedEachDrawAndReturnedWithoutError()
+	{
+		var pool = new ObjectPool(typeof(Plain)).CreatePool();
+		var first = pool.Draw();
+		Assert.NotSame(first, pool.Draw());
+		pool.Return(first);
 	}
 
 	[Fact]

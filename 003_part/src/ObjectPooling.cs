@@ -415,11 +415,6 @@ namespace DotNet.ObjectPooling
 				throw new InvalidOperationException("Pool has not been created");
 			}
 
-			if (!m_pool.ContainsKey(@object))
-			{
-				throw new InvalidOperationException("Object was not created by this object pool");
-			}
-		
 			// if the type is not pooled, the instance will simplu go away, if it takes
 			// too long time to live
 			if (!m_canPoolType)
@@ -428,6 +423,11 @@ namespace DotNet.ObjectPooling
 				return;
 			}
 
+			if (!m_pool.ContainsKey(@object))
+			{
+				throw new InvalidOperationException("Object was not created by this object pool");
+			}
+		
 			@object.Deactivate();
 		
 			m_sync.Lock();
