@@ -186,8 +186,8 @@ namespace DotNet.ObjectPooling
 				m_minPoolSize <= m_maxPoolSize &&
 				m_preferedPoolSize <= m_maxPoolSize)
 			{
-				if (m_creationTimeout < -1)
-					m_creationTimeout = -1;
+				if (m_creationTimeout < InfiniteCreationTimeout)
+					m_creationTimeout = InfiniteCreationTimeout;
 			} 
 			
 			else 
@@ -328,16 +328,10 @@ namespace DotNet.ObjectPooling
 
 			m_sync.Lock();
 
-			IDictionaryEnumerator e = m_pool.GetEnumerator();
-		
-			if (e.MoveNext())
+			foreach (IPoolableObject poolableObject in m_pool.Values)
 			{
-				do
-				{
-					IPoolableObject poolableObject = (IPoolableObject)e.Value;
-					poolableObject.Deactivate();
-					poolableObject.Destroy();
-				} while (e.MoveNext());
+				poolableObject.Deactivate();
+				poolableObject.Destroy();
 			}
 
 			m_pool.Clear();
@@ -522,7 +516,7 @@ namespace DotNet.ObjectPooling
 
 			Trace("Grow: Creating and constructing {0} objects", objectCount);
 
-			for (uint i = (uint)objectCount; i > 0; i--)
+			for (int i = objectCount; i > 0; i--)
 			{
 				IPoolableObject poolableObject = CreatePoolableObject();
 			
