@@ -11,13 +11,13 @@ class Test
 		// Create an object and do not return it to the pool. 
 		for (var index = 0; index < 10; index++)
 		{
-			var instance = (SampleObject)pool.Draw();
+			pool.Draw();
 		}
 		
 		// Create objects and return them to the pool instead of having them destroyed.
 		for (var index = 0; index < 10; index++)
 		{
-			var instance = (SampleObject)pool.Draw();
+			var instance = pool.Draw();
 			pool.Return(instance);
 		}
 		
@@ -26,7 +26,7 @@ class Test
 		{
 			try
 			{
-				var instance = (SampleObject)pool.Draw();
+				pool.Draw();
 			}
 			catch(InvalidOperationException ex)
 			{

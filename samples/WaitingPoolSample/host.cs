@@ -2,14 +2,11 @@ using System;
 using System.Threading;
 
 using DotNet.ObjectPooling;
-using System.Runtime.CompilerServices;
-using System.Security;
 
 class Module {
-
 	static public int Main() {
 		// Create a new object pool
-		DotNet.ObjectPooling.ObjectPool pool = new DotNet.ObjectPooling.ObjectPool(typeof(SampleObject));
+		ObjectPool pool = new ObjectPool(typeof(SampleObject));
 
 		// Create the pooled SampleObject instances
 		pool.CreatePool("Hello World!", false);
@@ -21,7 +18,7 @@ class Module {
 
 		// now with the: drawing - using - return mechanism
 		for(UInt32 i=0;i<10;i++) {
-			SampleObject obj = pool.Draw() as SampleObject;
+			IPoolableObject obj = pool.Draw();
 			pool.Return(obj);
 		}
 
@@ -34,7 +31,7 @@ class Module {
 		// finally draw 8 more objects
 		UInt32 loop = 8;
 		do {
-			DotNet.ObjectPooling.IPoolableObject pooled = pool.Draw();
+			pool.Draw();
 
 			loop -= 1;
 		} while (loop  > 0);
@@ -58,10 +55,10 @@ public class SampleObject : BasePoolableObject {
 
 internal class UsePooledObject 
 { 
-	private DotNet.ObjectPooling.ObjectPool m_pool = null; 
-	private DotNet.ObjectPooling.IPoolableObject m_obj = null; 
+	private ObjectPool m_pool = null; 
+	private IPoolableObject m_obj = null; 
 
-	public UsePooledObject(DotNet.ObjectPooling.ObjectPool pool) 
+	public UsePooledObject(ObjectPool pool) 
 	{ 
 		m_pool = pool; 
         m_obj = null;
